@@ -1,0 +1,13 @@
+namespace VehicleDynamics
+{
+    using UnityEngine;
+
+    public class ExcavatorBackhoeSettings : ExcavatorSettings
+    {
+
+        public ExcavatorBackhoeSettings()
+        {
+
+        }
+    }
+}
