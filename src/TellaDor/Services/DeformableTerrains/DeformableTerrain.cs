@@ -253,6 +253,11 @@ namespace TellaDor.Services.DeformableTerrains
             
         }
 
+        void Start()
+        {
+            _obiSolver.GetComponent<Manager>().RegisterTerrain(this);
+        }
+
         internal protected void Initialize(Manager manager, ObiSolver solver, ObiEmitter emitter, int id)
         {
             _obiSolver = solver;
@@ -612,7 +617,7 @@ namespace TellaDor.Services.DeformableTerrains
             if (x < 0 || z < 0 || x >= _numSamplesX || z >= _numSamplesZ)
                 return;
 
-            if (newStatus == GetSampleStatus(x, z, flag))
+            if (newStatus == GetSampleStatus(x, z, flag) && !(newStatus && flag == SampleStatus.UnderModifier))
                 return;
 
             if (newStatus)

@@ -82,6 +82,7 @@ namespace TellaDor.Services.DeformableTerrains
                 // Calculate the particle volume as terrain.sampleSizeXZ * heightUsed, where heightUsed is a possible exceed
                 // value we cannot include in the previous particle creation
                 float volPerParticle = _terrain.SampleSizeX * _terrain.SampleSizeZ * height / nParticles;
+                remainingHeightPercentage = 0;
 
                 Vector3 firstParticleBaseLocation = _terrain.GetPositionFromSample(sampleX, sampleZ, true, true);
                 firstParticleBaseLocation.y += minHeight;
