@@ -95,10 +95,14 @@ static class Program
         Console.WriteLine("after reset, height at (8, 8): " + terrain.GetHeight(16, 16, false));
     }
 
-    // One frame of the host, then the solver's step with the contacts of the particles
+    // One frame of the host, whose physics step is the solver's step with the contacts of the particles
     static void Frame()
     {
-        Host.RunFrame(0.02f);
+        Host.RunFrame(0.02f, () => solver.Step(Contacts()));
+    }
+
+    static List<Contact> Contacts()
+    {
         var contacts = new List<Contact>();
         for (int i = 0; i < manager.GetNActiveParticles(); i++)
         {
@@ -111,7 +115,7 @@ static class Program
             else if (terrain.IsPositionOverTerrain(position.x, position.z) && distance < 0.01f)
                 contacts.Add(new Contact { particle = p, other = ColliderId(terrain.Collider), distance = distance });
         }
-        solver.Step(contacts);
+        return contacts;
     }
 
     static int ColliderId(Component collider) => ObiColliderBase.idToCollider.First(pair => pair.Value == collider).Key;
