@@ -71,6 +71,23 @@ namespace Tests
             Assert.Equal(0, scene.Manager.GetNActiveParticles());
         }
 
+        [Theory]
+        [InlineData(1f, true)]
+        [InlineData(0f, false)]
+        public void CutRaisesDustWithItsProbability(float probability, bool dust)
+        {
+            var scene = new TerrainScene();
+            scene.Terrain.dustParticleSystem = new GameObject("Dust").AddComponent<ParticleSystem>();
+            scene.Terrain.dustProbabilityOnCut = probability;
+            TerrainScene.AddBox<TerrainModifier>(new Vector3(4, 1.5f, 4), new Vector3(0.4f, 1, 0.4f));
+            scene.Step();
+
+            var raised = scene.Terrain.GetComponentsInChildren<ParticleSystem>();
+            Assert.Equal(dust ? 1 : 0, raised.Length);
+            if (dust) Assert.True(raised[0].isPlaying);
+            if (dust) Assert.Equal(new Vector3(4, 1, 4), raised[0].transform.position);
+        }
+
         [Fact]
         public void SmallCutsAccumulateUntilTheyMakeAParticleAndKeepTheVolume()
         {
