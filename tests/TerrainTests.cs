@@ -329,6 +329,19 @@ namespace Tests
             Assert.Same(box, ObiColliderBase.idToCollider[TerrainScene.ColliderId(box)]);
         }
 
+        [Fact]
+        public void GrowthUnderAModifierStopsAtTheGrowStoppingLayers()
+        {
+            var scene = new TerrainScene();
+            scene.Terrain.growStoppingLayers = 1 << 8;
+            TerrainScene.AddBox(new Vector3(2, 2.8f, 2), new Vector3(1, 1, 1)).gameObject.layer = 8;
+            scene.Step();
+            scene.Terrain.SetSampleStatus(4, 4, DeformableTerrain.SampleStatus.UnderModifier, true);
+
+            Assert.Equal(0.3f - 0.001f, scene.Terrain.SetHeightOffset(4, 4, 1f, false), 4);
+            Assert.Equal(1f, scene.Terrain.SetHeightOffset(10, 10, 1f, false), 4);
+        }
+
         // Error paths
         [Fact]
         public void TerrainOfAnotherLayerIsRegisteredWithAnErrorLogged()

@@ -96,7 +96,6 @@ namespace Obi
     {
         public class ObiParticleEventArgs : EventArgs
         {
-            public int index;
         }
 
         private ObiSolver _solver;
@@ -159,7 +158,7 @@ namespace Obi
                 (principalRadii[i], principalRadii[last]) = (principalRadii[last], principalRadii[i]);
                 _solver.particleToActor[particleIndices[i]].indexInActor = i;
                 _solver.particleToActor[particleIndices[last]].indexInActor = last;
-                OnKillParticle?.Invoke(this, new ObiParticleEventArgs { index = last });
+                OnKillParticle?.Invoke(this, new ObiParticleEventArgs());
             }
         }
     }

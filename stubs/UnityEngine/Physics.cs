@@ -24,13 +24,11 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
         public Collider collider;
     }
 
     public class Collider : Component
     {
-        public bool enabled = true;
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
@@ -89,12 +87,12 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = new RaycastHit { distance = float.PositiveInfinity };
-            foreach (var c in Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0))
+            foreach (var c in Object.FindObjectsOfType<Collider>().Where(c => (layerMask & (1 << c.gameObject.layer)) != 0))
             {
                 float d = Entry(ray, c.bounds);
                 if (d <= maxDistance && d < hitInfo.distance)
                 {
-                    hitInfo = new RaycastHit { distance = d, point = ray.origin + ray.direction * d, collider = c };
+                    hitInfo = new RaycastHit { distance = d, collider = c };
                 }
             }
             return hitInfo.collider != null;
