@@ -343,23 +343,32 @@ namespace Tests
         }
 
         // Error paths
-        [Fact]
-        public void TerrainOfAnotherLayerIsRegisteredWithAnErrorLogged()
+        static List<string> ErrorsLoggedBy(Action action)
         {
-            var scene = new TerrainScene();
             var errors = new List<string>();
             Application.LogCallback log = (message, stack, type) => { if (type == LogType.Error) errors.Add(message); };
             Application.logMessageReceived += log;
             try
             {
-                scene.Step();
-                scene.AddTerrain(new Vector3(20, 0, 0), (x, z) => 0.2f, layer: 9);
-                scene.Step();
+                action();
             }
             finally
             {
                 Application.logMessageReceived -= log;
             }
+            return errors;
+        }
+
+        [Fact]
+        public void TerrainOfAnotherLayerIsRegisteredWithAnErrorLogged()
+        {
+            var scene = new TerrainScene();
+            var errors = ErrorsLoggedBy(() =>
+            {
+                scene.Step();
+                scene.AddTerrain(new Vector3(20, 0, 0), (x, z) => 0.2f, layer: 9);
+                scene.Step();
+            });
 
             Assert.NotNull(scene.Manager.GetTerrain(1));
             Assert.Contains(errors, e => e.Contains("same layer"));
@@ -369,17 +378,10 @@ namespace Tests
         public void DefaultParticleDiameterWithoutTerrainsLogsAnErrorAndIsOne()
         {
             var scene = new TerrainScene();
-            var errors = new List<string>();
-            Application.LogCallback log = (message, stack, type) => { if (type == LogType.Error) errors.Add(message); };
-            Application.logMessageReceived += log;
-            try
-            {
-                Assert.Equal(1f, scene.Manager.GetDefaultParticleDiameter());
-            }
-            finally
-            {
-                Application.logMessageReceived -= log;
-            }
+            float diameter = 0;
+            var errors = ErrorsLoggedBy(() => diameter = scene.Manager.GetDefaultParticleDiameter());
+
+            Assert.Equal(1f, diameter);
             Assert.Single(errors);
         }
 
