@@ -75,7 +75,7 @@ static class Program
         }
         float before = TerrainVolume();
         for (int frame = 0; frame < 150; frame++) Frame();
-        Console.WriteLine("truck body gathered " + truck.GetComponent<ParticleDetector>().Volume + " m3");
+        Console.WriteLine("truck body gathered " + truck.GetComponent<ParticleDetector>().Volume + " m3 (the spheres of 12 particles of radius 0.25 m)");
         Console.WriteLine("merged into the terrain: " + (TerrainVolume() - before) + " m3; particles left " + manager.GetNActiveParticles());
         Console.WriteLine("height at (8, 8) after erosion: " + terrain.GetHeight(16, 16, false) + ", at its rim (8, 9): " + terrain.GetHeight(16, 18, false));
 
