@@ -56,12 +56,14 @@ namespace TellaDor.Services.DeformableTerrains
             if (!IsInitialized || modifierType != Type.CUTTER) return;
 
             DeformableTerrain terrain = Manager.GetNearestTerrain(_collider);
-            if (terrain == null || !terrain.IsInitialized) return;
+            if (terrain == null) return;
 
             Bounds bounds = _collider.bounds;
-            for (int x = terrain.GetNearestSampleX(bounds.min.x); x <= terrain.GetNearestSampleX(bounds.max.x); ++x)
+            int maxX = terrain.GetNearestSampleX(bounds.max.x);
+            int maxZ = terrain.GetNearestSampleZ(bounds.max.z);
+            for (int x = terrain.GetNearestSampleX(bounds.min.x); x <= maxX; ++x)
             {
-                for (int z = terrain.GetNearestSampleZ(bounds.min.z); z <= terrain.GetNearestSampleZ(bounds.max.z); ++z)
+                for (int z = terrain.GetNearestSampleZ(bounds.min.z); z <= maxZ; ++z)
                 {
                     Vector3 surface = terrain.GetPositionFromSample(x, z, true, true);
                     if (surface.x < bounds.min.x || surface.x > bounds.max.x || surface.z < bounds.min.z || surface.z > bounds.max.z) continue;
