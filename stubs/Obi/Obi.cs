@@ -29,7 +29,7 @@ namespace Obi
 
     public class ObiList<T>
     {
-        public T[] Data = new T[0];
+        public T[] Data;
         public int Count;
 
         public ObiList(IList<T> items)
