@@ -169,6 +169,7 @@ static class Program
             joints[i] = joint.transform;
         }
         loaderObject.AddComponent<VPPIntegration>().miscellaneousTransforms = joints;
+        // Its cargo anchors, front and back, are what tell Vehicle that it has a loader arm
         foreach (var z in new[] { 2f, -2f })
         {
             var anchor = new GameObject(z > 0 ? "Front anchor" : "Back anchor");

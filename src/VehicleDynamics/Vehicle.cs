@@ -30,7 +30,8 @@ namespace VehicleDynamics
             if (VehicleBase.GetComponent<ExcavatorLoaderControl>() != null)
             {
                 interiorComponents.Add(new ExcavatorBackhoe(excavatorSettings));
-                interiorComponents.Add(new WheelLoader());
+                // Only a backhoe loader has a loader arm in front, and the cargo anchors it switches between
+                if (GetComponentInChildren<CargoAnchorSwitcher>() != null) interiorComponents.Add(new WheelLoader());
             }
 
             foreach (var component in interiorComponents)
