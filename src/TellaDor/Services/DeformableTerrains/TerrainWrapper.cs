@@ -20,15 +20,7 @@ namespace TellaDor.Services.DeformableTerrains
         {
             _terrain = GetComponent<Terrain>();
             _resolution = _terrain.terrainData.heightmapResolution;
-            float[,] dataHeights = _terrain.terrainData.GetHeights(0, 0, _resolution, _resolution);
-            _heights = new float[_resolution, _resolution];
-            for (int x = 0; x < _resolution; ++x)
-            {
-                for (int z = 0; z < _resolution; ++z)
-                {
-                    _heights[x, z] = dataHeights[z, x];
-                }
-            }
+            _heights = Transpose(_terrain.terrainData.GetHeights(0, 0, _resolution, _resolution));
             _newHeights = (float[,])_heights.Clone();
             _startHeights = (float[,])_heights.Clone();
         }
@@ -79,7 +71,7 @@ namespace TellaDor.Services.DeformableTerrains
         /// </summary>
         public void UpdateCollider(float delay)
         {
-            _terrain.terrainData.SetHeightsDelayLOD(0, 0, ToTerrainData(_newHeights));
+            _terrain.terrainData.SetHeightsDelayLOD(0, 0, Transpose(_newHeights));
         }
 
         /// <summary>
@@ -102,7 +94,7 @@ namespace TellaDor.Services.DeformableTerrains
         {
             Array.Copy(_startHeights, _heights, _heights.Length);
             Array.Copy(_startHeights, _newHeights, _newHeights.Length);
-            _terrain.terrainData.SetHeights(0, 0, ToTerrainData(_startHeights));
+            _terrain.terrainData.SetHeights(0, 0, Transpose(_startHeights));
         }
 
         /// <summary>
@@ -133,18 +125,18 @@ namespace TellaDor.Services.DeformableTerrains
             return bounds;
         }
 
-        // Unity terrain data is indexed [z, x]
-        private float[,] ToTerrainData(float[,] heights)
+        // Unity terrain data is indexed [z, x], the heights here [x, z]: the one turns into the other
+        private float[,] Transpose(float[,] heights)
         {
-            var data = new float[_resolution, _resolution];
+            var transposed = new float[_resolution, _resolution];
             for (int x = 0; x < _resolution; ++x)
             {
                 for (int z = 0; z < _resolution; ++z)
                 {
-                    data[z, x] = heights[x, z];
+                    transposed[z, x] = heights[x, z];
                 }
             }
-            return data;
+            return transposed;
         }
     }
 }
