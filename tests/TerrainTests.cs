@@ -37,9 +37,20 @@ namespace Tests
             box.transform.position = new Vector3(24, 2, 4);
             Assert.Same(second, scene.Manager.GetCollidingTerrain(box));
 
+            // A particle on the second terrain merges into it while it is registered, and is left alone after
+            second.CreateParticleColumn(scene.Manager.PendingParticlesData, 2, 2, 0.5f, false);
+            scene.Step();
+            int particle = scene.Manager.GetActiveParticle(0);
+            var contact = new Contact { particle = particle, other = TerrainScene.ColliderId(second.Collider), distance = -0.01f };
+            scene.Step(contact);
+            float volume = scene.Manager.GetParticleVolume(particle);
+            Assert.True(volume < 0.125f);
+
             scene.Manager.UnregisterTerrain(second);
             Assert.Equal(1, unloaded);
             Assert.Null(scene.Manager.GetTerrain(1));
+            scene.Step(contact);
+            Assert.Equal(volume, scene.Manager.GetParticleVolume(particle));
         }
 
         // T2
@@ -152,6 +163,11 @@ namespace Tests
             Assert.Equal(2f - 0.2f * 0.02f * 0.5f * (2f / 0.5f), scene.Terrain.GetNewHeight(4, 4, false), 5);
             Assert.True(scene.Terrain._compactor.GetCompactionRatio(4, 4) < 0.5f);
             Assert.Equal(0.5f, scene.Terrain._compactor.GetCompactionRatio(5, 5));
+
+            // A body touching more than a hundred samples at once compacts each of them
+            var points = Enumerable.Range(0, 17 * 17).Select(i => new ContactPoint(new Vector3(i % 17 * 0.5f, 2, i / 17 * 0.5f), Vector3.down)).ToArray();
+            scene.Terrain.gameObject.SendMessage("OnCollisionStay", new Collision(compactor.GetComponent<Collider>(), compactor.GetComponent<Rigidbody>(), points));
+            Assert.True(scene.Terrain._compactor.GetCompactionRatio(16, 16) < 0.5f);
         }
 
         [Theory]

@@ -58,9 +58,10 @@ namespace TellaDor.Services.DeformableTerrains
                 for (int j = 0; j < _nSamplesZ; j++)
                     _bucketingBestContacts[k, j] = 0;
 
-            // We tag the list with big enough size to avoid any resize reallocation
-            _bucketingListOfDirtySamples = new Vector2[100];
-            for (int i = 0; i < 100; i++)
+            // We tag the list with big enough size to avoid any resize reallocation:
+            // one entry per terrain sample, as each is listed once per collision
+            _bucketingListOfDirtySamples = new Vector2[_nSamplesX * _nSamplesZ];
+            for (int i = 0; i < _bucketingListOfDirtySamples.Length; i++)
                 _bucketingListOfDirtySamples[i] = Vector2.zero;
         }
 

@@ -203,7 +203,7 @@ namespace TellaDor.Services.DeformableTerrains
                 // Penetration must be positive
                 var contactPenetration = contacts[i].distance < 0 ? -contacts[i].distance : contacts[i].distance;
                 // Discard information if it is a contact distance that we knew before
-                if (contactPenetration >= _contacts[particle].distance) continue;
+                if (contactPenetration >= Mathf.Abs(_contacts[particle].distance)) continue;
 
 
                 // Check we are not processing a new "lastTerrainData" for the same terrain all the time
@@ -227,11 +227,22 @@ namespace TellaDor.Services.DeformableTerrains
                     }
                 }
                 
+                // A terrain collider with no registered terrain has no contacts to resolve
+                if (terrainData == null) continue;
 
                 // Counter won't grow unbounded since terrain collision data is resetted every frame
                 // But number is important because below (after this loop), terrain positions will be assigned a slice of the array
                 // so that each slice only contains info from same particle
                 if (_contacts[particle].distance >= float.MaxValue) terrainData.counter++;
+                // A closer contact with another terrain moves the particle's count to that terrain
+                else if (_contacts[particle].terrain != terrainData.terrain)
+                {
+                    terrainData.counter++;
+                    foreach (var data in _terrainAndContactsDB)
+                    {
+                        if (data.terrain == _contacts[particle].terrain) data.counter--;
+                    }
+                }
                 _contacts[particle] = new ContactData(terrainData.terrain, contacts[i].distance);                
             }
 
@@ -512,6 +523,8 @@ namespace TellaDor.Services.DeformableTerrains
         {
             _terrainAndContactsDB.Clear();
             _obiSolver.OnCollision -= OnSolverCollisionEvent;
+            _obiSolver.OnStepBegin -= OnSolverStepBegan;
+            _obiEmitter.OnKillParticle -= OnParticleKilled;
             StopAllCoroutines();
         }
 
@@ -602,6 +615,7 @@ namespace TellaDor.Services.DeformableTerrains
             }
 
             if (terrainData != null) _terrainAndContactsDB.Remove(terrainData);
+            if (lastTerrainData == terrainData) lastTerrainData = null;
 
             OnTerrainUnloaded?.Invoke(terrain.Id);
             _deformableTerrains.Remove(terrain);
