@@ -184,8 +184,8 @@ namespace TellaDor.Services.DeformableTerrains
 
             // We cannot decrease more amount of "void" than there is left on
             // the deformable terrain sample.
-            float maxCompactablePercentage = remainingCompaction * _terrain.GetHeight(sampleX, sampleZ, false, false);
-            if (height > maxCompactablePercentage) height = maxCompactablePercentage;
+            float maxCompactableHeight = remainingCompaction * _terrain.GetHeight(sampleX, sampleZ, false, false);
+            if (height > maxCompactableHeight) height = maxCompactableHeight;
 
             // Generates a "dirty list" of samples where there is a potential
             // compaction to do thanks to the rigidbody collisions.

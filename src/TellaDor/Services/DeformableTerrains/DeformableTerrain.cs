@@ -214,12 +214,12 @@ namespace TellaDor.Services.DeformableTerrains
         /// </summary>
         public struct ModifiedTerrainData
         {
-            readonly int igc;
+            readonly int _id;
             public List<int> modifiedSamples;
-            public int          id      { get { return igc;  } }
+            public int          id      { get { return _id;  } }
             public ModifiedTerrainData(int id, List<int> modifiedSamples)
             {
-                igc = id;
+                _id = id;
                 this.modifiedSamples = modifiedSamples;
             }
         }

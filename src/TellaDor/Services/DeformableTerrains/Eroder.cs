@@ -14,7 +14,7 @@ namespace TellaDor.Services.DeformableTerrains
         private float _timeCounter;
         private float _maxHeightDifferenceWithoutErosion;
         private float _maxHeightDifferenceWithoutErosionDiagonal;
-        private float _compressionRatio;
+        private float _erosionSpeed;
 
         /// <summary>
         /// Class that handles the erosion performed by particles on a target terrain.
@@ -30,7 +30,7 @@ namespace TellaDor.Services.DeformableTerrains
             // Set the bounds on which we can have a difference between neighbour terrain samples
             _maxHeightDifferenceWithoutErosion = Mathf.Tan(Mathf.Deg2Rad * slope) * _terrain.SampleSizeX ;            
             _maxHeightDifferenceWithoutErosionDiagonal = Mathf.Tan(Mathf.Deg2Rad * slope) * Mathf.Sqrt(2) * _terrain.SampleSizeX ;
-            _compressionRatio = erosionSpeed;
+            _erosionSpeed = erosionSpeed;
 
             _nSamplesX = _terrain.NumSamplesX;
             _nSamplesZ = _terrain.NumSamplesZ;
@@ -110,13 +110,13 @@ namespace TellaDor.Services.DeformableTerrains
             if (maxHeightToErode <= 0.0001f) return;
 
             // The total amount of terrain height that is gonna be reallocated
-            float erodedVolume = ErodeToNeighbours(sampleX, sampleZ, maxHeightToErode, sum);
+            float erodedHeight = ErodeToNeighbours(sampleX, sampleZ, maxHeightToErode, sum);
 
             // Select the height to erode only by the resulting eroded height distribution.
             // This guarantees that no ground will be added from erosion (only particles), 
             // and no materials will be created or deleted by this way - assuming that particle management
             // system works correctly.
-            _terrain.SetHeightOffset(sampleX, sampleZ, -erodedVolume, false);                        
+            _terrain.SetHeightOffset(sampleX, sampleZ, -erodedHeight, false);                        
         }
         
 
@@ -140,7 +140,7 @@ namespace TellaDor.Services.DeformableTerrains
 
                         if (downhillSampleHeights[neighbour.x, neighbour.y] > 0)
                         {
-                            var ratio = (downhillSampleHeights[neighbour.x, neighbour.y] / sum) * _compressionRatio;
+                            var ratio = (downhillSampleHeights[neighbour.x, neighbour.y] / sum) * _erosionSpeed;
 
                             // Reapply the stored extra bus of height to the neighbour
                             // sample.
