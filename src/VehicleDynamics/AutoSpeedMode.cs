@@ -117,7 +117,7 @@ namespace VehicleDynamics
 
         private void CheckInnerAutoSpeedDisable()
         {
-            if ((brakes.ParkingBrake || brakes.LoadDumpBrake) && (!brakes.BlockedBrakes && VPvehicle.data.Get(Channel.Vehicle, 3) == 0))
+            if ((brakes.ParkingBrake || brakes.LoadDumpBrake) && (!brakes.BlockedBrakes && VPvehicle.data.Get(Channel.Vehicle, VehicleData.EngineWorking) == 0))
             {
                 if (VPvehicle.autoSpeedMode != VehiclePhysics.Specialized.VPDieselElectricController.AutoSpeedMode.Off)
                     VPvehicle.autoSpeedMode = VehiclePhysics.Specialized.VPDieselElectricController.AutoSpeedMode.Off;

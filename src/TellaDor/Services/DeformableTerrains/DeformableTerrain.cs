@@ -358,7 +358,7 @@ namespace TellaDor.Services.DeformableTerrains
             if (_isDirty)
             {
                 _internalTerrain.UpdateCollider(0.0f);
-                ((_obiCollider.Tracker as ObiTerrainShapeTracker)).UpdateHeightData();
+                (_obiCollider.Tracker as ObiTerrainShapeTracker).UpdateHeightData();
                 _obiCollider.UpdateIfNeeded(this, null);
                 _isDirty = false;
                 _internalTerrain.SwapHeightBuffers();

@@ -189,7 +189,7 @@ namespace TellaDor.Services.DeformableTerrains
                         if (detector.gatherVolume && _obiEmitter.life[actorIndex] > 0)
                         {
                             float r = _obiSolver.principalRadii[particle].x;
-                            float vol = (float)(4f * Mathf.PI * r * r * r / 3f);                   
+                            float vol = 4f * Mathf.PI * r * r * r / 3f;                   
                             detector.ChangeVolume(vol);
                         }
 
