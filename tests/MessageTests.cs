@@ -16,7 +16,6 @@ namespace Tests
             return received;
         }
 
-        // N1
         [Fact]
         public void MessagesReadBackTheValuesTheyWrote()
         {

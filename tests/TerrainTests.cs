@@ -10,7 +10,6 @@ namespace Tests
 {
     public class TerrainTests
     {
-        // T1
         [Fact]
         public void RegisteredTerrainsAreInitializedFoundAndForgotten()
         {
@@ -53,7 +52,6 @@ namespace Tests
             Assert.Equal(volume, scene.Manager.GetParticleVolume(particle));
         }
 
-        // T2
         [Fact]
         public void CutLowersTheSamplesUnderTheModifierIntoParticlesOfTheSameVolume()
         {
@@ -131,7 +129,6 @@ namespace Tests
             Assert.Equal(0.25f * 1.5f, scene.Manager.GetParticleVolume(particle), 4);
         }
 
-        // T3
         [Theory]
         [InlineData(45, true)]
         [InlineData(70, false)]
@@ -152,7 +149,6 @@ namespace Tests
             Assert.Equal(volume, scene.TerrainVolume(), 3);
         }
 
-        // T4
         [Fact]
         public void CompactorPressingTheTerrainLowersTheSampleAndItsVoidRatio()
         {
@@ -196,7 +192,6 @@ namespace Tests
             return modifier;
         }
 
-        // T5
         [Fact]
         public void ParticleAtRestMergesIntoTheSampleAndDiesWhenTooSmall()
         {
@@ -236,7 +231,6 @@ namespace Tests
             Assert.Equal(0.125f, scene.Manager.GetParticleVolume(particle), 5);
         }
 
-        // T6
         [Fact]
         public void DetectorGathersTheVolumeOfTouchingParticlesAndDestroysThem()
         {
@@ -279,7 +273,6 @@ namespace Tests
             Assert.Equal(destroy && distance < 0, scene.Manager.IsParticleDead(particle));
         }
 
-        // T7
         [Fact]
         public void ModifiedSamplesAreNotifiedAndLODUpdatesAreDelayedUntilReset()
         {
@@ -312,7 +305,6 @@ namespace Tests
             Assert.Equal(0.2f, data.GetHeights(8, 8, 1, 1)[0, 0], 4);
         }
 
-        // T8
         [Fact]
         public void ParticlesAreReadAndChangedThroughTheManager()
         {
